@@ -1,0 +1,1 @@
+<%@ Application Inherits="WebApiLORVEVIK.WebApiApplication" Language="C#" %>
