@@ -14,7 +14,7 @@ mariadb -uroot -e "CREATE DATABASE IF NOT EXISTS lorvevik;
 mariadb -uroot lorvevik < "$WEB/schema.sql"
 dotnet build "$WEB"
 case "${1:-}" in
-  test) dotnet test tests/WebApiLORVEVIK.Tests ;;
+  test) dotnet test tests/WebApiLORVEVIK.Tests --logger "console;verbosity=normal" ;;
   start)
     tmp=$(mktemp -d)
     TMPDIR=$tmp fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:9000 &
