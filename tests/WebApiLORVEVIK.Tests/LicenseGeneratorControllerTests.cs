@@ -139,7 +139,7 @@ namespace WebApiLORVEVIK.Tests
             Assert.Equal("Kurzname Bank", Call<string>(HttpMethod.Get, "getBankname?strBLZ=30030030"));
             Assert.False(Call<bool>(HttpMethod.Get, "getVerlaengerung?emailAdresse=suche@verein.de"));
 
-            Sql("INSERT INTO lorvevik_lizenzen (blz, email, adpDate, blz1) VALUES ('99999999', 'suche@verein.de', '2027-06-30', '30030030')");
+            Sql("INSERT INTO lorvevik_lizenzen (blz, uuid, email, adpDate, blz1) VALUES ('99999999', UUID(), 'suche@verein.de', '2027-06-30', '30030030')");
             Assert.True(Call<bool>(HttpMethod.Get, "getVerlaengerung?emailAdresse=suche@verein.de"));
         }
     }
