@@ -41,8 +41,9 @@ namespace WebApiLORVEVIK.Tests
         // der Hintergrundjob von updateLicensesByBLZ: höchstens 30 s warten
         static object WaitFor(string sql)
         {
-            for (int i = 0; i < 100 && Sql(sql) == null; i++) Thread.Sleep(300);
-            return Sql(sql);
+            object value = null;
+            for (int i = 0; i < 100 && (value = Sql(sql)) == null; i++) Thread.Sleep(300);
+            return value;
         }
 
         static string Attr(object licence, string name) =>
