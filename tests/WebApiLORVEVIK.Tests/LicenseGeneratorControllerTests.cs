@@ -66,6 +66,7 @@ namespace WebApiLORVEVIK.Tests
             Assert.Equal("S", Attr(licence, "Lizenztyp"));
             Assert.Equal("1", Attr(licence, "Mehrbenutzer"));
             Assert.Equal("31.12.2027", Attr(licence, "WartungsvertragDatum"));
+            Assert.Equal(Attr(licence, "PublicKey"), Attr(Call<string>(HttpMethod.Post, $"getLicence?vereinName=TSV&pruefSchluessel={Key}"), "PublicKey"));
 
             Assert.Equal("E01 - Lizenzschlüssel konnte nicht erstellt werden. -VN:TSV-EM:kasse@tsv.de-PK:falsch-",
                 Call<string>(HttpMethod.Post, "getLicence?vereinName=TSV&eMail=kasse@tsv.de&pruefSchluessel=falsch"));
@@ -74,9 +75,10 @@ namespace WebApiLORVEVIK.Tests
         [Fact]
         public void DirectLicence_InsertsANewEmail_RenewsAKnownOne_AndRefusesAnUnknownBlz()
         {
-            Sql("DELETE FROM lorvevik_lizenzen WHERE email='direkt@verein.de'; REPLACE INTO lorvevik_blz VALUES ('10010010','Testbank Direkt')");
+            Sql("DELETE FROM lorvevik_lizenzen WHERE email='direkt@verein.de'; REPLACE INTO lorvevik_blz VALUES ('10010010','Testbank Direkt');" +
+                "INSERT INTO lorvevik_lizenzen (blz, uuid, email, adpDate, license_data) VALUES ('50050050', UUID(), 'direkt@verein.de', '2027-06-30', 'Bank-Lizenz')");
             var query = $"getLicenceLORVEVIKDirekt?customerBLZ=10010010&vereinName=Verein&eMail=direkt@verein.de&pruefSchluessel={Key}&createDbEntry=j";
-            const string row = "FROM lorvevik_lizenzen WHERE email='direkt@verein.de'";
+            const string row = "FROM lorvevik_lizenzen WHERE email='direkt@verein.de' AND blz <> '50050050'";
 
             var first = Call<string>(HttpMethod.Post, query);
             Assert.Equal("D", Attr(first, "Lizenztyp"));
@@ -90,6 +92,7 @@ namespace WebApiLORVEVIK.Tests
             Assert.Equal(1L, Sql("SELECT COUNT(*) " + row));
             Assert.Equal(new DateTime(2028, 1, 31), Sql("SELECT adpDate " + row));
             Assert.Equal(renewal, Sql("SELECT license_data " + row));
+            Assert.Equal("Bank-Lizenz", Sql("SELECT license_data FROM lorvevik_lizenzen WHERE email='direkt@verein.de' AND blz='50050050'"));
 
             Assert.Equal("E02 - Lizenzschlüssel konnte nicht erstellt werden.",
                 Call<string>(HttpMethod.Post, $"getLicenceLORVEVIKDirekt?customerBLZ=10010011&vereinName=Verein&eMail=neu@verein.de&pruefSchluessel={Key}"));
@@ -102,11 +105,13 @@ namespace WebApiLORVEVIK.Tests
                 "REPLACE INTO lorvevik_bankuser (BankBLZ, BankName) VALUES ('20020020','Volksbank Test');" +
                 "REPLACE INTO lorvevik_blz_wartung VALUES ('20020020','4.2','2027-12-31');" +
                 "INSERT INTO lorvevik_lizenzen (blz, uuid, guid, email, adpDate, license_data, dirty, archiv) VALUES" +
-                " ('20020020', UUID(), 'G-A', 'a@verein.de', '2027-06-30', 'alt', 1, 0), ('20020020', UUID(), 'G-B', 'b@verein.de', '2027-06-30', 'alt', 1, 1)");
+                " ('20020020', UUID(), 'G-A', 'a@verein.de', '2027-06-30', 'alt', 1, 0), ('20020020', UUID(), 'G-B', 'b@verein.de', '2027-06-30', 'alt', 1, 1)," +
+                " ('20020020', '', 'G-F', 'f@verein.de', '2027-06-30', 'alt', 1, 0)");
 
             Assert.Equal("Update gestartet.", Call<string>(HttpMethod.Post, $"updateLicensesByBLZ?blz=20020020&pruefSchluessel={Key}"));
             Assert.EndsWith("Gesamt: 2 (aktiv: 1, archiviert: 1)", (string)WaitFor("SELECT message FROM syslog WHERE blz='20020020'"));
-            Assert.Equal(0L, Sql("SELECT COUNT(*) FROM lorvevik_lizenzen WHERE blz='20020020' AND dirty <> 0"));
+            Assert.Equal("G-F", Sql("SELECT GROUP_CONCAT(guid) FROM lorvevik_lizenzen WHERE blz='20020020' AND dirty <> 0"));
+            Assert.Equal("alt", Sql("SELECT license_data FROM lorvevik_lizenzen WHERE guid='G-F'"));
             foreach (var guid in new[] { "G-A", "G-B" })
             {
                 var licence = Sql($"SELECT license_data FROM lorvevik_lizenzen WHERE guid='{guid}'");

@@ -86,18 +86,30 @@ namespace WebApiLORVEVIK.Controllers
         private string PrivateKey { get; set; }
         private string PublicKey { get; set; }
 
+        static readonly object keySperre = new object();
+        static readonly string keyDatei = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "LizenzKeys.txt");
+
         /**
-        * Kreiiiert neue Key fuers Signieren der Lizenz
+        * Kreiiiert einmal den festen Key fuers Signieren der Lizenz (App_Data/LizenzKeys.txt) und liest ihn danach von dort
         */
         public void createKeys()
         {
             try
             {
-                KeyGenerator keyGenerator = KeyGenerator.Create();
-                KeyPair keyPair = keyGenerator.GenerateKeyPair();
-                PrivateKey = keyPair.ToEncryptedPrivateKeyString(erzeugerPasswort);
-                PublicKey = keyPair.ToPublicKeyString();
-                Console.WriteLine("Schlüssel erfolgreich generiert!\n");
+                lock (keySperre)
+                {
+                    if (!File.Exists(keyDatei))
+                    {
+                        KeyGenerator keyGenerator = KeyGenerator.Create();
+                        KeyPair keyPair = keyGenerator.GenerateKeyPair();
+                        Directory.CreateDirectory(Path.GetDirectoryName(keyDatei));
+                        File.WriteAllLines(keyDatei, new[] { keyPair.ToEncryptedPrivateKeyString(erzeugerPasswort), keyPair.ToPublicKeyString() });
+                        Console.WriteLine("Schlüssel erfolgreich generiert!\n");
+                    }
+                    string[] keys = File.ReadAllLines(keyDatei);
+                    PrivateKey = keys[0];
+                    PublicKey = keys[1];
+                }
             }
 
             catch (Exception)

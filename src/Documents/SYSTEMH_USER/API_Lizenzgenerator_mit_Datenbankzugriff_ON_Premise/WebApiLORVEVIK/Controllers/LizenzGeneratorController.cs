@@ -143,6 +143,11 @@ namespace WebApiLORVEVIK.Controllers
                                     item.mitglieder, strMehrbenutzer, strJahreslizenz, item.ablaufverhalten, item.kurs, strArchiv,
                                     strBankErreichbarkeit, strBankTelefax, versionsnr_wartungsvertrag, versionsnr_abgelaufen_am);
                         }
+                        if (strLicenseData == "" || strLicenseData.StartsWith("E0"))
+                        {
+                            xlog.Error($"Lizenz {item.Id} nicht aktualisiert: {strLicenseData}");
+                            continue;
+                        }
                         using (MySqlCommand cmdUpdate = new MySqlCommand(@"UPDATE lorvevik_lizenzen SET license_data = @xml, dirty = 0 WHERE id = @id", connection))
                         {
                             cmdUpdate.Parameters.AddWithValue("@xml", strLicenseData);
@@ -428,7 +433,7 @@ namespace WebApiLORVEVIK.Controllers
                             "SET adpDate = @adpDate, " +
                             "dirty = 0, " +
                             "license_data = @license_data " +
-                            "WHERE email = @Email";
+                            "WHERE email = @Email AND blz = '99999999'";
                         cmd.Parameters.AddWithValue("@adpDate", datAblaufdatum.ToString("yyyy-MM-dd"));
                         cmd.Parameters.AddWithValue("@Email", eMail);
                         cmd.Parameters.AddWithValue("@license_data", strLicenceData);
