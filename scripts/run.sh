@@ -3,7 +3,7 @@
 # bash scripts/run.sh start -> dasselbe ohne Tests, dann die App unter http://127.0.0.1:8080/
 set -euo pipefail
 cd "$(dirname "$0")/.."
-WEB=$PWD/src/Documents/SYSTEMH_USER/API_Lizenzgenerator_mit_Datenbankzugriff_ON_Premise/WebApiLORVEVIK
+WEB=$PWD/src/WebApiLORVEVIK
 which mono fastcgi-mono-server4 nginx mariadbd >/dev/null || { apt-get update -q &&
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q mono-complete mono-fastcgi-server4 nginx mariadb-server; }
 service mariadb start
