@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Web.Http;
-using MySql.Data.MySqlClient;
-using MySql.Data.Types;
-using System.Web.Configuration;
 using System.IO;
-using log4net;
 using Portable.Licensing;
 using Portable.Licensing.Security.Cryptography;
 

@@ -1,14 +1,11 @@
 using System;
 using System.Web.Http;
-using Portable.Licensing;
 using System.Reflection;
 using log4net;
 using System.Configuration;
 using MySql.Data.MySqlClient;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-
-using System.Data.SqlClient;
 
 namespace WebApiLORVEVIK.Controllers
 {
