@@ -95,22 +95,22 @@ namespace WebApiLORVEVIK.Controllers
                             using (MySqlConnection con = new MySqlConnection(mysqlCon))
                             {
                                 con.Open();
-                                MySqlCommand cmd1 = con.CreateCommand();
-                                cmd1.CommandText = "SELECT * FROM lorvevik_bankuser WHERE BankBLZ = @blz";
-                                cmd1.Parameters.AddWithValue("@blz", blz);
+                                MySqlCommand cmdBank = con.CreateCommand();
+                                cmdBank.CommandText = "SELECT * FROM lorvevik_bankuser WHERE BankBLZ = @blz";
+                                cmdBank.Parameters.AddWithValue("@blz", blz);
 
-                                using (var reader2 = cmd1.ExecuteReader())
+                                using (var readerBank = cmdBank.ExecuteReader())
                                 {
-                                    if (reader2.Read())
+                                    if (readerBank.Read())
                                     {
-                                        strBankName = reader2["BankName"].ToString();
-                                        strBankNameZusatz = reader2["BankNameZusatz"].ToString();
-                                        strBankStrasse = reader2["BankStrasse"].ToString();
-                                        strBankPLZ = reader2["BankPLZ"].ToString();
-                                        strBankOrt = reader2["BankOrt"].ToString();
-                                        strBankTelefon = reader2["BankTelefon"].ToString();
-                                        strBankErreichbarkeit = reader2["BankErreichbarkeit"].ToString();
-                                        strBankTelefax = reader2["BankTelefax"].ToString();
+                                        strBankName = readerBank["BankName"].ToString();
+                                        strBankNameZusatz = readerBank["BankNameZusatz"].ToString();
+                                        strBankStrasse = readerBank["BankStrasse"].ToString();
+                                        strBankPLZ = readerBank["BankPLZ"].ToString();
+                                        strBankOrt = readerBank["BankOrt"].ToString();
+                                        strBankTelefon = readerBank["BankTelefon"].ToString();
+                                        strBankErreichbarkeit = readerBank["BankErreichbarkeit"].ToString();
+                                        strBankTelefax = readerBank["BankTelefax"].ToString();
                                     }
                                 }
                             }
@@ -120,16 +120,16 @@ namespace WebApiLORVEVIK.Controllers
                             using (MySqlConnection con = new MySqlConnection(mysqlCon))
                             {
                                 con.Open();
-                                MySqlCommand cmd2 = con.CreateCommand();
-                                cmd2.CommandText = "SELECT * FROM lorvevik_blz_wartung WHERE bankleitzahl = @blz";
-                                cmd2.Parameters.AddWithValue("@blz", blz);
+                                MySqlCommand cmdWartung = con.CreateCommand();
+                                cmdWartung.CommandText = "SELECT * FROM lorvevik_blz_wartung WHERE bankleitzahl = @blz";
+                                cmdWartung.Parameters.AddWithValue("@blz", blz);
 
-                                using (var reader3 = cmd2.ExecuteReader())
+                                using (var readerWartung = cmdWartung.ExecuteReader())
                                 {
-                                    if (reader3.Read())
+                                    if (readerWartung.Read())
                                     {
-                                        versionsnr_wartungsvertrag = reader3["versionsnr_wartungsvertrag"].ToString();
-                                        versionsnr_abgelaufen_am = reader3["versionsnr_abgelaufen_am"].ToString();
+                                        versionsnr_wartungsvertrag = readerWartung["versionsnr_wartungsvertrag"].ToString();
+                                        versionsnr_abgelaufen_am = readerWartung["versionsnr_abgelaufen_am"].ToString();
                                     }
                                 }
                             }
