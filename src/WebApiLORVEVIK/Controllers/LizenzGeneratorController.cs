@@ -242,7 +242,7 @@ namespace WebApiLORVEVIK.Controllers
                         lizenziere.mitglieder = mitglieder;
 			lizenziere.mehrbenutzer = mehrbenutzer;
                         lizenziere.jahreslizenz = jahreslizenz;
-                        lizenziere. kursverwaltung = kursverwaltung;
+                        lizenziere.kursverwaltung = kursverwaltung;
                         lizenziere.ablaufverhalten = ablaufverhalten;
                         lizenziere.archiv = archiv;
                         lizenziere.erreichbarkeit = bankErreichbarkeit;
@@ -262,9 +262,8 @@ namespace WebApiLORVEVIK.Controllers
 
                         }
                         else lizenziere.versionsnr_abgelaufen_am = "";
-                        string License = lizenziere.createLicense();
+                        strLicenceData = lizenziere.createLicense();
                         uuid = lizenziere.lizenzUuid.ToString().ToUpper();
-                        strLicenceData = License;
                     }
                     catch (Exception e)
                     {
@@ -379,10 +378,8 @@ namespace WebApiLORVEVIK.Controllers
                     lizenziere.archiv = "";
 					lizenziere.erreichbarkeit = "Ticketsystem: https://support.example";
                     lizenziere.telefax = "";
-                    string License = lizenziere.createLicenseLORVEVIKDirekt();
+                    strLicenceData = lizenziere.createLicenseLORVEVIKDirekt();
                     uuid = lizenziere.lizenzUuid.ToString().ToUpper();
-
-                    strLicenceData = License;
                 }
                 catch (Exception e)
                 {
@@ -403,9 +400,7 @@ namespace WebApiLORVEVIK.Controllers
             {
                 if (createDbEntry != null)
                 {
-                    string strBankname = "";
-
-                    strBankname = getBankname(strCustomerBLZ);
+                    string strBankname = getBankname(strCustomerBLZ);
 
                     xlog.Debug("LicenseGeneratorController.getLicenceLORVEVIKDirekt().adpDate2: " + adpDate);
                     DateTime datAblaufdatum = DateTime.Today.AddYears(1); //Datum 1 Jahr von heute
