@@ -85,7 +85,7 @@ namespace WebApiLORVEVIK.Controllers
         static readonly string keyDatei = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "LizenzKeys.txt");
 
         /**
-        * Kreiiiert einmal den festen Key fuers Signieren der Lizenz (App_Data/LizenzKeys.txt) und liest ihn danach von dort
+        * Kreiert einmal den festen Key fuers Signieren der Lizenz (App_Data/LizenzKeys.txt) und liest ihn danach von dort
         */
         public void createKeys()
         {

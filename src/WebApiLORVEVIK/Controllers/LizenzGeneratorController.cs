@@ -27,7 +27,7 @@ namespace WebApiLORVEVIK.Controllers
                 {
                     connection.Open();
 
-                    // === 1. Lizenzen aus DB ===
+                    // === Lizenzen aus DB ===
                     using (MySqlCommand cmd = new MySqlCommand(@"SELECT id, email, license_name, adpDate, uuid, guid, blz1, bname1, blz2, bname2, serienNummer, kundenNummer, mandant, vnr, mitglieder, mehrbenutzer, jahreslizenz, ablaufverhalten, archiv, kurs FROM lorvevik_lizenzen WHERE blz = @blz", connection))
                     { 
                         cmd.Parameters.AddWithValue("@blz", blz);
@@ -70,7 +70,7 @@ namespace WebApiLORVEVIK.Controllers
                         }
                     }
 
-                    // === 2. Lizenzdaten erzeugen + updaten ===
+                    // === Lizenzdaten erzeugen + updaten ===
                     foreach (var item in updateItems)
                     {
                         string strLicenseData = "";
@@ -158,7 +158,7 @@ namespace WebApiLORVEVIK.Controllers
                     }
 					
 					
-					 // === 2.5. Eintrag in syslog ===
+					 // === Eintrag in syslog ===
                     string sqlSyslog = @"
     INSERT INTO syslog (blz, message, created_at, updated_at)
     VALUES (@blz, @message, @created_at, @updated_at)";
